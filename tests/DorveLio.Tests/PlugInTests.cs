@@ -75,6 +75,16 @@ namespace DorveLio.Tests
       return File.ReadAllLines(scene).Skip(sent).ToArray();
     }
 
+    /// <summary>Runs the command with no renderer running, checks that it fails and returns what it printed.</summary>
+    string RunWithoutRenderer(string command)
+    {
+      Environment.SetEnvironmentVariable("DORVELIO_RENDERER", null);
+      string output = Run(command);
+      Assert.Equal(Result.Failure, Command.LastCommandResult);
+      Environment.SetEnvironmentVariable("DORVELIO_RENDERER", scene);
+      return output;
+    }
+
     /// <summary>The lines from the first that starts with first up to the next that starts with last.</summary>
     static string[] Section(string[] lines, string first, string last)
     {
@@ -132,10 +142,7 @@ namespace DorveLio.Tests
     [Fact]
     public void Render_SendsOnlyChangedObjectsWhileTheRendererHoldsTheModel()
     {
-      Environment.SetEnvironmentVariable("DORVELIO_RENDERER", null);
-      Assert.Equal("", Run("DorveLioRender"));
-      Assert.Equal(Result.Failure, Command.LastCommandResult);
-      Environment.SetEnvironmentVariable("DORVELIO_RENDERER", scene);
+      Assert.Equal("", RunWithoutRenderer("DorveLioRender"));
 
       string[] first = Render("DorveLioRender");
       Assert.Equal(new[] { "connect  12 99 0 7", "setMeterScale 1000", "setActiveCam Perspective" }, first.Take(3));
@@ -152,11 +159,7 @@ namespace DorveLio.Tests
     [Fact]
     public void Update_SendsTheDocumentNameAndShowsAMessageWithoutRenderer()
     {
-      Environment.SetEnvironmentVariable("DORVELIO_RENDERER", null);
-      Assert.Contains("A connection error occurred", Run("DorveLioUpdate"));
-      Assert.Equal(Result.Failure, Command.LastCommandResult);
-      Environment.SetEnvironmentVariable("DORVELIO_RENDERER", scene);
-
+      Assert.Contains("A connection error occurred", RunWithoutRenderer("DorveLioUpdate"));
       Assert.Equal("connect Sample 12 99 1 7", Render("DorveLioUpdate")[0]);
     }
 
