@@ -597,6 +597,11 @@ namespace DorveLio{
         
             if (layer.IsDeleted || !layer.IsVisible)
             {
+                // Recorded as hidden, so the layer counts as updated once it is visible again.
+                if (EltaLor.DorveLioPlugin.Instance.LayerDatas.ContainsKey(layer.Id))
+                {
+                    EltaLor.DorveLioPlugin.Instance.LayerDatas[layer.Id].visibility = false;
+                }
                 return;
             }
             

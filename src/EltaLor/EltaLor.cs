@@ -91,7 +91,7 @@ namespace EltaLor
       }
       if (newObjectData.material.GetTexture(TextureType.Bitmap) != null)
       {
-        if (this.material.GetTexture(TextureType.Bitmap) != null &&
+        if (this.material.GetTexture(TextureType.Bitmap) == null ||
             newObjectData.material.GetTexture(TextureType.Bitmap).FileName !=
             this.material.GetTexture(TextureType.Bitmap).FileName)
         {

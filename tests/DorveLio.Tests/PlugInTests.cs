@@ -198,7 +198,7 @@ namespace DorveLio.Tests
     }
 
     [Fact]
-    public void Render_SendsGeometryAgainAfterALayerRenameOrAColourChange()
+    public void Render_SendsGeometryAgainAfterALayerOrMaterialChange()
     {
       Render("DorveLioRender");
       doc.Layers.First(l => l.Name == "Details").Name = "Trim";
@@ -211,6 +211,17 @@ namespace DorveLio.Tests
       string[] recoloured = Render("DorveLioRender");
       Assert.Contains("setMaterialName Color:0:255:0", recoloured);
       Assert.DoesNotContain("beginTriangleObject Panel", recoloured);
+
+      Layer trim = doc.Layers.First(l => l.Name == "Trim");
+      trim.IsVisible = false;
+      Assert.DoesNotContain("beginGroup Trim", Render("DorveLioRender"));
+      trim.IsVisible = true;
+      Assert.Contains("beginTriangleObject Trim", Render("DorveLioRender"));
+
+      string image = Path.Combine(dir, "wood.png");
+      File.WriteAllText(image, "");
+      doc.Objects.First().GetMaterial(true).SetTexture(new Texture { FileName = image }, TextureType.Bitmap);
+      Assert.Contains("setDiffuseTexture " + image, Render("DorveLioRender"));
     }
 
     [Fact]
