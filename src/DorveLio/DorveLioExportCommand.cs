@@ -70,13 +70,17 @@ namespace DorveLio
             double meterScale = Rhino.RhinoMath.UnitScale(Rhino.UnitSystem.Meters, doc.ModelUnitSystem);
             UnsafeNativeMethods.setMeterScale((float)meterScale);
 
-            // The file must be open before anything is written and closed after. Nothing here
-            // closes it if the export throws.
+            // The file must be open before anything is written and closed after, also when the
+            // export throws.
             UnsafeNativeMethods.openFile(System.Text.Encoding.UTF8.GetBytes(fileName));
-
-            DorveLioExport.outputDocument(Rhino.RhinoDoc.ActiveDoc);
-
-            UnsafeNativeMethods.closeFile();
+            try
+            {
+                DorveLioExport.outputDocument(Rhino.RhinoDoc.ActiveDoc);
+            }
+            finally
+            {
+                UnsafeNativeMethods.closeFile();
+            }
             return Result.Success;
         }
       return Result.Failure;

@@ -68,9 +68,14 @@ namespace DorveLio
         EltaLor.DorveLioPlugin.Instance.LayerDatas.Clear();
       }
 
-      DorveLioExport.outputDocument(RhinoDoc.ActiveDoc);
-      
-      UnsafeNativeMethods.disconnect();
+      try
+      {
+        DorveLioExport.outputDocument(RhinoDoc.ActiveDoc);
+      }
+      finally
+      {
+        UnsafeNativeMethods.disconnect();
+      }
       return Result.Success;
     }
   }

@@ -84,9 +84,15 @@ namespace DorveLio
         EltaLor.DorveLioPlugin.Instance.LayerDatas.Clear();
       }
 
-      DorveLioExport.outputDocument(RhinoDoc.ActiveDoc);
-      // Disconnect is reached only after a successful connect.
-      UnsafeNativeMethods.disconnect();
+      try
+      {
+        DorveLioExport.outputDocument(RhinoDoc.ActiveDoc);
+      }
+      finally
+      {
+        // Disconnect is reached only after a successful connect.
+        UnsafeNativeMethods.disconnect();
+      }
       return Result.Success;
     }
   }
