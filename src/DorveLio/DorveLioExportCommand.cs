@@ -25,8 +25,7 @@ namespace DorveLio
         {
             method = t.GetMethod("ShowSaveDialog");
         }
-        bool result = (bool)method.Invoke(dlg, BindingFlags.Public | BindingFlags.InvokeMethod, null, null, null);
-        return result;
+        return (bool)method.Invoke(dlg, BindingFlags.Public | BindingFlags.InvokeMethod, null, null, null);
     }
 
     public override string EnglishName

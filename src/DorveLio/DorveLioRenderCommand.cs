@@ -36,10 +36,10 @@ namespace DorveLio
 
       // If the active view is not perspective, the last perspective view enumerated wins. If there
       // is none, the name stays empty.
-      String orthoView = "";
+      String perspectiveView = "";
       if (doc.Views.ActiveView.ActiveViewport.IsPerspectiveProjection)
       {
-        orthoView = doc.Views.ActiveView.ActiveViewport.Name;
+        perspectiveView = doc.Views.ActiveView.ActiveViewport.Name;
       }
       else
       {
@@ -47,16 +47,16 @@ namespace DorveLio
         {
           if (view.ActiveViewport.IsPerspectiveProjection)
           {
-            orthoView = view.ActiveViewport.Name;
+            perspectiveView = view.ActiveViewport.Name;
           }
         }
       }
 
-      UnsafeNativeMethods.setActiveCam(System.Text.Encoding.UTF8.GetBytes(orthoView));
+      UnsafeNativeMethods.setActiveCam(System.Text.Encoding.UTF8.GetBytes(perspectiveView));
 
       string exeVersion = Rhino.RhinoApp.ExeVersion.ToString();
       int dorvelioVersion = EltaLor.DorveLioPlugin.Instance.DorvelioVersion;
-      if (UnsafeNativeMethods.connect(System.Text.Encoding.UTF8.GetBytes(""), 12, 99, false,
+      if (UnsafeNativeMethods.connect(System.Text.Encoding.UTF8.GetBytes(""), dorvelioVersion, 99, false,
           System.Text.Encoding.UTF8.GetBytes(exeVersion)) == false)
       {
         // Fails without a message, and no disconnect is made.

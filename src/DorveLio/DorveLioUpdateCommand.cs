@@ -49,10 +49,10 @@ namespace DorveLio
       double scale = Rhino.RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
       UnsafeNativeMethods.setMeterScale((float)scale);
       
-      String orthoView = "";
+      String perspectiveView = "";
       if (doc.Views.ActiveView.ActiveViewport.IsPerspectiveProjection)
       {
-        orthoView = doc.Views.ActiveView.ActiveViewport.Name;
+        perspectiveView = doc.Views.ActiveView.ActiveViewport.Name;
       }
       else
       {
@@ -60,16 +60,16 @@ namespace DorveLio
         {
           if (view.ActiveViewport.IsPerspectiveProjection)
           {
-            orthoView = view.ActiveViewport.Name;
+            perspectiveView = view.ActiveViewport.Name;
           }
         }
       }
 
-      UnsafeNativeMethods.setActiveCam(System.Text.Encoding.UTF8.GetBytes(orthoView));
+      UnsafeNativeMethods.setActiveCam(System.Text.Encoding.UTF8.GetBytes(perspectiveView));
 
       string exeVersion = Rhino.RhinoApp.ExeVersion.ToString();
       int dorvelioVersion = EltaLor.DorveLioPlugin.Instance.DorvelioVersion;
-      if (UnsafeNativeMethods.connect(System.Text.Encoding.UTF8.GetBytes(docName), 12, 99, true,
+      if (UnsafeNativeMethods.connect(System.Text.Encoding.UTF8.GetBytes(docName), dorvelioVersion, 99, true,
           System.Text.Encoding.UTF8.GetBytes(exeVersion)) == false)
       {
         Rhino.UI.Dialogs.ShowMessage(

@@ -36,10 +36,10 @@ namespace DorveLio
     [DllImport(Lib)] public static extern void closeFile();
 
     [DllImport(Lib, EntryPoint = "connect")]
-    static extern bool connectZ(byte[] docName, int a, int b, bool flag, byte[] hostVersion);
-    public static bool connect(byte[] docName, int a, int b, bool flag, byte[] hostVersion)
+    static extern bool connectZ(byte[] docName, int version, int b, bool flag, byte[] hostVersion);
+    public static bool connect(byte[] docName, int version, int b, bool flag, byte[] hostVersion)
     {
-      return connectZ(z(docName), a, b, flag, z(hostVersion));
+      return connectZ(z(docName), version, b, flag, z(hostVersion));
     }
     [DllImport(Lib)] public static extern bool hadModel();
     [DllImport(Lib)] public static extern void disconnect();

@@ -77,7 +77,7 @@ void openFile(const char *path)
 
 void closeFile(void) { closeStream("closeFile"); }
 
-int connect(const char *docName, int a, int b, int flag, const char *hostVersion)
+int connect(const char *docName, int version, int b, int flag, const char *hostVersion)
 {
   const char *scene = getenv("DORVELIO_RENDERER");
   FILE *f = scene && *scene ? fopen(scene, "a") : NULL;
@@ -91,7 +91,7 @@ int connect(const char *docName, int a, int b, int flag, const char *hostVersion
   if (out)
     fclose(out);
   out = f;
-  head("connect"); text(docName); num(a); num(b); num(flag); text(hostVersion); end();
+  head("connect"); text(docName); num(version); num(b); num(flag); text(hostVersion); end();
   writeKept();
   return 1;
 }
