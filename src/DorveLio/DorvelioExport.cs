@@ -20,51 +20,50 @@ namespace DorveLio{
         static Rhino.DocObjects.Material getMaterial(Rhino.DocObjects.RhinoObject obj, Rhino.DocObjects.Layer layer)
         {
         
-            Rhino.DocObjects.Material mattl = null;
+            Rhino.DocObjects.Material mat = null;
             { 
-                bool defaultMatUsed=false;//Check if a custom material has already been made...
+                bool matChosen=false;//Check if a custom material has already been made...
                 var material = obj.GetMaterial(true);
-                var parMatid = obj.Id;
         
                 // Only a real assigned material counts; the default material or an empty id falls
                 // through to a colour-based one.
                 if (material != null && !material.IsDefaultMaterial && material.Id != System.Guid.Empty)
                 {
-                    mattl = material;
+                    mat = material;
                     
-                    defaultMatUsed = true;
+                    matChosen = true;
                 }
                 // Object colour beats layer colour only when the object's colour source says so;
                 // other sources such as by-parent use the layer.
-                if (!defaultMatUsed && obj.Attributes.ColorSource == Rhino.DocObjects.ObjectColorSource.ColorFromObject)
+                if (!matChosen && obj.Attributes.ColorSource == Rhino.DocObjects.ObjectColorSource.ColorFromObject)
                 {
-                    mattl = new Rhino.DocObjects.Material();
-                    mattl.DiffuseColor = obj.Attributes.ObjectColor;
-                    mattl.SpecularColor = System.Drawing.Color.White;
-                    mattl.Reflectivity = 1.0;
-                    mattl.Shine = 255;
+                    mat = new Rhino.DocObjects.Material();
+                    mat.DiffuseColor = obj.Attributes.ObjectColor;
+                    mat.SpecularColor = System.Drawing.Color.White;
+                    mat.Reflectivity = 1.0;
+                    mat.Shine = 255;
                     // The name encodes the colour, so objects sharing a colour get the same name,
                     // e.g. "Color:255:0:0" for pure red.
-                    mattl.Name = string.Format("Color:{0}:{1}:{2}", mattl.DiffuseColor.R, mattl.DiffuseColor.G, mattl.DiffuseColor.B);
-                    defaultMatUsed = true;
+                    mat.Name = string.Format("Color:{0}:{1}:{2}", mat.DiffuseColor.R, mat.DiffuseColor.G, mat.DiffuseColor.B);
+                    matChosen = true;
                 }
                 
-                if (!defaultMatUsed)
+                if (!matChosen)
                 {
-                    mattl = new Rhino.DocObjects.Material();
-                    mattl.DiffuseColor = layer.Color;
-                    mattl.SpecularColor = System.Drawing.Color.White;
-                    mattl.Reflectivity = 1.0;
-                    mattl.Shine = 255;
+                    mat = new Rhino.DocObjects.Material();
+                    mat.DiffuseColor = layer.Color;
+                    mat.SpecularColor = System.Drawing.Color.White;
+                    mat.Reflectivity = 1.0;
+                    mat.Shine = 255;
                     string layerName = layer.Name;
                     // Prefixed with the layer name so layer-coloured materials stay distinct per
                     // layer, e.g. "Walls:128:128:128".
-                    mattl.Name = string.Format("{0}:{1}:{2}:{3}", layerName, mattl.DiffuseColor.R,mattl.DiffuseColor.G,mattl.DiffuseColor.B);
-                    defaultMatUsed = true;
+                    mat.Name = string.Format("{0}:{1}:{2}:{3}", layerName, mat.DiffuseColor.R,mat.DiffuseColor.G,mat.DiffuseColor.B);
+                    matChosen = true;
                 }                
                 
             }
-            return mattl;
+            return mat;
         }
         
         
@@ -101,7 +100,7 @@ namespace DorveLio{
                 }
                 // The texture scale is the reciprocal of the UVW diagonal, so a transform scale of
                 // 2 becomes 0.5. The scale is sent even when no file was found.
-                UnsafeNativeMethods.setDiffuseTextureScale((float)1.0f / (float)diffuseTex.UvwTransform[0, 0], 1.0f / (float)diffuseTex.UvwTransform[1, 1]);
+                UnsafeNativeMethods.setDiffuseTextureScale(1.0f / (float)diffuseTex.UvwTransform[0, 0], 1.0f / (float)diffuseTex.UvwTransform[1, 1]);
             }
             var bumpTex = material.GetTexture(Rhino.DocObjects.TextureType.Bump);
             if (bumpTex != null && bumpTex.Enabled && bumpTex.FileName.Length > 0)
@@ -113,7 +112,7 @@ namespace DorveLio{
                 {
                     UnsafeNativeMethods.setBumpTexture(Encoding.UTF8.GetBytes(fn));
                 }
-                UnsafeNativeMethods.setBumpTextureScale((float)1.0f / (float)bumpTex.UvwTransform[0, 0], 1.0f / (float)bumpTex.UvwTransform[1, 1]);
+                UnsafeNativeMethods.setBumpTextureScale(1.0f / (float)bumpTex.UvwTransform[0, 0], 1.0f / (float)bumpTex.UvwTransform[1, 1]);
             }
             var opacityTex = material.GetTexture(Rhino.DocObjects.TextureType.Transparency);
             if (opacityTex != null && opacityTex.Enabled && opacityTex.FileName.Length > 0)
@@ -125,7 +124,7 @@ namespace DorveLio{
                 {
                     UnsafeNativeMethods.setOpacityTexture(Encoding.UTF8.GetBytes(fn));
                 }
-                UnsafeNativeMethods.setOpacityTextureScale((float)1.0f / (float)opacityTex.UvwTransform[0, 0], 1.0f / (float)opacityTex.UvwTransform[1, 1]);
+                UnsafeNativeMethods.setOpacityTextureScale(1.0f / (float)opacityTex.UvwTransform[0, 0], 1.0f / (float)opacityTex.UvwTransform[1, 1]);
             }
         }
         /// <summary>
@@ -328,8 +327,8 @@ namespace DorveLio{
             }
             var objMeshes = obj.GetMeshes(Rhino.Geometry.MeshType.Render);
             if(objMeshes.Length == 0){
-            	var xCreateMeshes = obj.CreateMeshes(Rhino.Geometry.MeshType.Render, Rhino.Geometry.MeshingParameters.Default , false );
-				if(xCreateMeshes > 0){
+            	var createdCount = obj.CreateMeshes(Rhino.Geometry.MeshType.Render, Rhino.Geometry.MeshingParameters.Default , false );
+				if(createdCount > 0){
 	            	objMeshes = obj.GetMeshes(Rhino.Geometry.MeshType.Render);
 				}
             }
@@ -399,9 +398,9 @@ namespace DorveLio{
 
             // The object id is added to the group name, so objects with the same name still get
             // unique groups.
-            string vrParams = string.Format("({0})", obj.Attributes.ObjectId);
+            string idSuffix = string.Format("({0})", obj.Attributes.ObjectId);
 			
-			string fulName = string.Format("{0}{1}", objName, vrParams.ToUpper());
+			string fullName = string.Format("{0}{1}", objName, idSuffix.ToUpper());
 
             var mat = getMaterial(obj, layer);
             
@@ -440,7 +439,7 @@ namespace DorveLio{
                             var instanceObj = obj as Rhino.DocObjects.InstanceObject;
                             if (instanceObj != null)
                             {
-                                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fulName));
+                                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fullName));
                                 // Renderer versions below 8 expect an extra nested group named
                                 // after the object. Every begin here needs a matching end below.
                                 if (EltaLor.DorveLioPlugin.Instance.DorvelioVersion < 8)
@@ -457,8 +456,8 @@ namespace DorveLio{
                                 }
                                 // The instance transform is applied to the group after its
                                 // contents are written.
-                                float[] ident = instanceObj.InstanceXform.ToFloatArray(false);
-                                UnsafeNativeMethods.transform(ident);
+                                float[] xform = instanceObj.InstanceXform.ToFloatArray(false);
+                                UnsafeNativeMethods.transform(xform);
                                 if (EltaLor.DorveLioPlugin.Instance.DorvelioVersion < 8)
                                 {
                                     UnsafeNativeMethods.endGroup();
@@ -469,10 +468,10 @@ namespace DorveLio{
                         }
                 case Rhino.DocObjects.ObjectType.Brep:
                         {
-                            var objC2C = obj as Rhino.DocObjects.BrepObject;
-                            if (objC2C != null)
+                            var objBrep = obj as Rhino.DocObjects.BrepObject;
+                            if (objBrep != null)
                             {
-                                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fulName));
+                                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fullName));
                                 if (EltaLor.DorveLioPlugin.Instance.DorvelioVersion < 8)
                                 {
                                     UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(objName));
@@ -480,7 +479,7 @@ namespace DorveLio{
                                 UnsafeNativeMethods.setFlags((int)GetObjectGroupFlags(dataUpdated));
                                 if (dataUpdated)
                                 {
-                               		outputBrepObject(objC2C, layer);
+                               		outputBrepObject(objBrep, layer);
                                 }
                                 if (EltaLor.DorveLioPlugin.Instance.DorvelioVersion < 8)
                                 {
@@ -495,7 +494,7 @@ namespace DorveLio{
                             var objExtr = obj as Rhino.DocObjects.ExtrusionObject;
                             if (objExtr != null)
                             {
-                                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fulName));
+                                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fullName));
                                 if (EltaLor.DorveLioPlugin.Instance.DorvelioVersion < 8)
                                 {
                                     UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(objName));
@@ -518,7 +517,7 @@ namespace DorveLio{
                             var objMesh = obj as Rhino.DocObjects.MeshObject;
                             if (objMesh != null)
                             {
-                                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fulName));
+                                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fullName));
                                 if (EltaLor.DorveLioPlugin.Instance.DorvelioVersion < 8)
                                 {
                                     UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(objName));
@@ -545,7 +544,7 @@ namespace DorveLio{
                             var objSubD = obj as Rhino.DocObjects.SubDObject;
                             if (objSubD != null)
                             {
-                                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fulName));
+                                UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(fullName));
                                 if (EltaLor.DorveLioPlugin.Instance.DorvelioVersion < 8)
                                 {
                                     UnsafeNativeMethods.beginGroup(Encoding.UTF8.GetBytes(objName));
@@ -646,10 +645,9 @@ namespace DorveLio{
                 var kids = layer.GetChildren();
                 if (kids != null)
                 {
-                    var myKids = layer.GetChildren();
-                    foreach (var layer2 in myKids)
+                    foreach (var child in kids)
                     {
-                        outputLayer(layer2, layerUpdated);
+                        outputLayer(child, layerUpdated);
                     }
                 }
                 UnsafeNativeMethods.endGroup();
@@ -688,11 +686,11 @@ namespace DorveLio{
                     // Field of view in degrees from 35 mm lens length, using a 12 mm half-height.
                     // For landscape views it is widened by the aspect ratio. For example, a 50 mm
                     // lens at aspect 1.5 gives 2·atan(18/50) ≈ 39.8°.
-                    fov = Math.Atan(12 / vp.Camera35mmLensLength) / 3.1415927 * 360.0 ;
+                    fov = Math.Atan(12 / vp.Camera35mmLensLength) / Math.PI * 360.0 ;
                 }
                 else
                 {
-                    fov = Math.Atan(aspect * 12.0 / vp.Camera35mmLensLength) / 3.1415927 * 360.0;
+                    fov = Math.Atan(aspect * 12.0 / vp.Camera35mmLensLength) / Math.PI * 360.0;
                 }
 
                 UnsafeNativeMethods.beginCamera(Encoding.UTF8.GetBytes(vp.Name));
@@ -724,11 +722,11 @@ namespace DorveLio{
 
                 if (aspect < 1.0)
                 {
-                    fov = Math.Atan(12 / vp.Camera35mmLensLength) / 3.1415927 * 360.0 ;
+                    fov = Math.Atan(12 / vp.Camera35mmLensLength) / Math.PI * 360.0 ;
                 }
                 else
                 {
-                    fov = Math.Atan(aspect * 12.0 / vp.Camera35mmLensLength) / 3.1415927 * 360.0;
+                    fov = Math.Atan(aspect * 12.0 / vp.Camera35mmLensLength) / Math.PI * 360.0;
                 }
 
                 UnsafeNativeMethods.beginCamera(Encoding.UTF8.GetBytes(view.Name));
