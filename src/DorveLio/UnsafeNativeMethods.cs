@@ -6,8 +6,8 @@ namespace DorveLio
 {
   /// <summary>
   /// Calls into the renderer's connection library. Names, paths and texts come in as UTF-8 bytes
-  /// without a terminating zero; z appends it so the native side reads them whole. Bool results and
-  /// arguments are the native side's int.
+  /// without a terminating zero; zeroTerminated appends it so the native side reads them whole.
+  /// Bool results and arguments are the native side's int.
   /// </summary>
   static class UnsafeNativeMethods
   {
@@ -24,7 +24,7 @@ namespace DorveLio
       return loader.LoadLibrary(Path.Combine(dir, Lib)) != IntPtr.Zero;
     }
 
-    static byte[] z(byte[] text)
+    static byte[] zeroTerminated(byte[] text)
     {
       byte[] result = new byte[text.Length + 1];
       Buffer.BlockCopy(text, 0, result, 0, text.Length);
@@ -32,24 +32,24 @@ namespace DorveLio
     }
 
     [DllImport(Lib, EntryPoint = "openFile")] static extern void openFileZ(byte[] path);
-    public static void openFile(byte[] path) { openFileZ(z(path)); }
+    public static void openFile(byte[] path) { openFileZ(zeroTerminated(path)); }
     [DllImport(Lib)] public static extern void closeFile();
 
     [DllImport(Lib, EntryPoint = "connect")]
     static extern bool connectZ(byte[] docName, int version, int b, bool flag, byte[] hostVersion);
     public static bool connect(byte[] docName, int version, int b, bool flag, byte[] hostVersion)
     {
-      return connectZ(z(docName), version, b, flag, z(hostVersion));
+      return connectZ(zeroTerminated(docName), version, b, flag, zeroTerminated(hostVersion));
     }
     [DllImport(Lib)] public static extern bool hadModel();
     [DllImport(Lib)] public static extern void disconnect();
 
     [DllImport(Lib)] public static extern void setMeterScale(float scale);
     [DllImport(Lib, EntryPoint = "setActiveCam")] static extern void setActiveCamZ(byte[] name);
-    public static void setActiveCam(byte[] name) { setActiveCamZ(z(name)); }
+    public static void setActiveCam(byte[] name) { setActiveCamZ(zeroTerminated(name)); }
 
     [DllImport(Lib, EntryPoint = "beginCamera")] static extern void beginCameraZ(byte[] name);
-    public static void beginCamera(byte[] name) { beginCameraZ(z(name)); }
+    public static void beginCamera(byte[] name) { beginCameraZ(zeroTerminated(name)); }
     [DllImport(Lib)] public static extern void setLocation(double x, double y, double z);
     [DllImport(Lib)] public static extern void setDirection(double x, double y, double z);
     [DllImport(Lib)] public static extern void setUp(double x, double y, double z);
@@ -58,27 +58,27 @@ namespace DorveLio
     [DllImport(Lib)] public static extern void endCamera();
 
     [DllImport(Lib, EntryPoint = "beginGroup")] static extern void beginGroupZ(byte[] name);
-    public static void beginGroup(byte[] name) { beginGroupZ(z(name)); }
+    public static void beginGroup(byte[] name) { beginGroupZ(zeroTerminated(name)); }
     [DllImport(Lib)] public static extern void setFlags(int flags);
     [DllImport(Lib)] public static extern void transform(float[] matrix);
     [DllImport(Lib)] public static extern void endGroup();
 
     [DllImport(Lib, EntryPoint = "setMaterialName")] static extern void setMaterialNameZ(byte[] name);
-    public static void setMaterialName(byte[] name) { setMaterialNameZ(z(name)); }
+    public static void setMaterialName(byte[] name) { setMaterialNameZ(zeroTerminated(name)); }
     [DllImport(Lib)] public static extern void setDiffuse(float r, float g, float b);
     [DllImport(Lib)] public static extern void setSpecular(float r, float g, float b);
     [DllImport(Lib, EntryPoint = "setDiffuseTexture")] static extern void setDiffuseTextureZ(byte[] path);
-    public static void setDiffuseTexture(byte[] path) { setDiffuseTextureZ(z(path)); }
+    public static void setDiffuseTexture(byte[] path) { setDiffuseTextureZ(zeroTerminated(path)); }
     [DllImport(Lib)] public static extern void setDiffuseTextureScale(float u, float v);
     [DllImport(Lib, EntryPoint = "setBumpTexture")] static extern void setBumpTextureZ(byte[] path);
-    public static void setBumpTexture(byte[] path) { setBumpTextureZ(z(path)); }
+    public static void setBumpTexture(byte[] path) { setBumpTextureZ(zeroTerminated(path)); }
     [DllImport(Lib)] public static extern void setBumpTextureScale(float u, float v);
     [DllImport(Lib, EntryPoint = "setOpacityTexture")] static extern void setOpacityTextureZ(byte[] path);
-    public static void setOpacityTexture(byte[] path) { setOpacityTextureZ(z(path)); }
+    public static void setOpacityTexture(byte[] path) { setOpacityTextureZ(zeroTerminated(path)); }
     [DllImport(Lib)] public static extern void setOpacityTextureScale(float u, float v);
 
     [DllImport(Lib, EntryPoint = "beginTriangleObject")] static extern void beginTriangleObjectZ(byte[] name);
-    public static void beginTriangleObject(byte[] name) { beginTriangleObjectZ(z(name)); }
+    public static void beginTriangleObject(byte[] name) { beginTriangleObjectZ(zeroTerminated(name)); }
     [DllImport(Lib)] public static extern void addVertices(float[] vertices, int count);
     [DllImport(Lib)] public static extern void addIndices(int[] indices, int count);
     [DllImport(Lib)] public static extern void addNormals(float[] normals, int count);
@@ -86,7 +86,7 @@ namespace DorveLio
     [DllImport(Lib)] public static extern void endTriangleObject();
 
     [DllImport(Lib, EntryPoint = "beginNURBSObject")] static extern void beginNURBSObjectZ(byte[] name);
-    public static void beginNURBSObject(byte[] name) { beginNURBSObjectZ(z(name)); }
+    public static void beginNURBSObject(byte[] name) { beginNURBSObjectZ(zeroTerminated(name)); }
     [DllImport(Lib)]
     public static extern void setNURBSParams(double uMin, double uMax, double vMin, double vMax, int orderU, int orderV);
     [DllImport(Lib)]
